@@ -67,6 +67,7 @@ namespace FilesFromCSV
                 Console.WriteLine("Path {0} doesn't exist",outpath);
                 return;
             }
+            if (!outpath.EndsWith(Path.DirectorySeparatorChar)) outpath += Path.DirectorySeparatorChar;
             if (filenamefield.Length < 1) Console.WriteLine("There is no -filenamefield parameter specified");
 
             using (StreamReader tr = new StreamReader(template, Encoding.Default,true))
@@ -112,10 +113,10 @@ namespace FilesFromCSV
         {
             if (!(template_text == null))
             {
-                // The filename is built only when outpath ends in a backslash; otherwise filename
-                // is just outpath plus the extension, so every record writes the same path.
+                // Main has ended outpath with the folder separator, so the record's filename is
+                // built inside that folder.
                 string filename = outpath; int tmpidx=0;
-                if (filename.EndsWith("\\"))
+                if (filename.EndsWith(Path.DirectorySeparatorChar))
                 {
                     try
                     {
@@ -165,7 +166,7 @@ namespace FilesFromCSV
                     }
                 }
                 filename += extention;
-                if (outpath.EndsWith("\\"))
+                if (outpath.EndsWith(Path.DirectorySeparatorChar))
                 {
                     try
                     {
