@@ -86,8 +86,8 @@ namespace FilesFromCSV
                 string[] header = null;
                 while ((line = sr.ReadLine()) != null)
                 {
-                    // With a header, line 0 is only the header; zeile still counts it, so the
-                    // -Records total includes the header line.
+                    // With a header, line 0 is only the header; zeile still counts it, and the
+                    // -Records total leaves it out.
                     if (!noheader && zeile == 0)
                         header = line.Split(delimiter);
                     else
@@ -103,7 +103,7 @@ namespace FilesFromCSV
                     Console.WriteLine();
                     zeile++;
                 }
-                Console.WriteLine("-Records:{0}", zeile);
+                Console.WriteLine("-Records:{0}", header == null ? zeile : zeile - 1);
 
                 sr.Close();
             }
