@@ -73,9 +73,9 @@ namespace FilesFromCSV
             using (StreamReader tr = new StreamReader(template, Encoding.Default,true))
             {
                 // The template's detected encoding (BOM or Encoding.Default) is reused for every
-                // output file.
-                templateencoding = tr.CurrentEncoding;
+                // output file; the mark is detected on the first read, so it is taken after it.
                 template_text = tr.ReadToEnd();
+                templateencoding = tr.CurrentEncoding;
                 tr.Close();
             }
 
