@@ -70,6 +70,11 @@ namespace FilesFromCSV
             if (!outpath.EndsWith(Path.DirectorySeparatorChar)) outpath += Path.DirectorySeparatorChar;
             if (filenamefield.Length < 1) Console.WriteLine("There is no -filenamefield parameter specified");
 
+            if (!File.Exists(template))
+            {
+                Console.WriteLine("Path {0} doesn't exist",template);
+                return;
+            }
             using (StreamReader tr = new StreamReader(template, Encoding.Default,true))
             {
                 // The template's detected encoding (BOM or Encoding.Default) is reused for every
@@ -135,10 +140,10 @@ namespace FilesFromCSV
                                 int k = 0;
                                 // Every header column whose name matches appends its field, so
                                 // duplicate header names concatenate several values into one
-                                // filename.
+                                // filename; a column the record is too short for adds nothing.
                                 foreach (string hf in headerfields)
                                 {
-                                    if (hf == filenamefield)
+                                    if (hf == filenamefield && k < fields.Length)
                                         filename += fields[k];
                                     k++;
                                 }

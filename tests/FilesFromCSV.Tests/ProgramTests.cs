@@ -59,12 +59,13 @@ namespace FilesFromCSV.Tests
         [Fact]
         public void HeaderNamesFilesAfterTheField()
         {
-            Write("name;city\nAlice;\"Paris\"\nBob;'Rome'\n", "Dear %name% in %2%");
+            // The short record "Nice" has no name field; the run goes on to Bob.
+            Write("city;name\n\"Paris\";Alice\nNice\n'Rome';Bob\n", "Dear %name% in %1%");
             string output = Run("-csv=people.csv", "-template=letter.txt", "-filenamefield=name", "-outpath=out");
             Assert.Equal("Dear Alice in Paris", Read("out/Alice.txt"));
             Assert.Equal("Dear Bob in Rome", Read("out/Bob.txt"));
-            Assert.Equal(2, Directory.GetFiles(Path.Combine(dir, "out")).Length);
-            Assert.Contains("-Records:2" + Environment.NewLine, output);
+            Assert.Equal(3, Directory.GetFiles(Path.Combine(dir, "out")).Length);
+            Assert.Contains("-Records:3" + Environment.NewLine, output);
         }
 
         [Fact]
