@@ -120,7 +120,7 @@ namespace FilesFromCSV
             {
                 // Main has ended outpath with the folder separator, so the record's filename is
                 // built inside that folder.
-                string filename = outpath; int tmpidx=0;
+                string filename = outpath;
                 if (filename.EndsWith(Path.DirectorySeparatorChar))
                 {
                     try
@@ -128,8 +128,7 @@ namespace FilesFromCSV
                         // A numeric -filenamefield is 1-based: "3" selects fields[2]. A
                         // non-number, or an index past the record's fields, throws and falls
                         // through to header-name lookup or the row number.
-                        tmpidx = System.Convert.ToInt32(filenamefield) - 1;
-                        filename += fields[tmpidx];
+                        filename += fields[System.Convert.ToInt32(filenamefield) - 1];
                     }
                     catch
                     {
