@@ -198,9 +198,9 @@ namespace FilesFromCSV
                     // Probe write: creates or truncates the file and deletes it again, so an
                     // existing file is lost before the real write; alreadyexists was captured
                     // before this.
-                    using (TextWriter tr = new StreamWriter(filename,false,templateencoding))
+                    using (TextWriter probe = new StreamWriter(filename,false,templateencoding))
                     {
-                        tr.Close();
+                        probe.Close();
                         File.Delete(filename);
                         iswritable = true;
                     }
